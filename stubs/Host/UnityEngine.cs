@@ -61,10 +61,13 @@ namespace UnityEngine
 
     public static class Time
     {
+        // Read once: the game's start does not change, and unscaledTime is read every frame.
+        private static readonly DateTime started = Process.GetCurrentProcess().StartTime;
+
         // Seconds since the game started, unaffected by time scaling.
         public static float unscaledTime
         {
-            get { return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
+            get { return (float)(DateTime.Now - started).TotalSeconds; }
         }
     }
 }
