@@ -253,7 +253,8 @@ public class Plugin : BaseUnityPlugin
 
     private static int CountPacket(ulong sender)
     {
-        long now = Environment.TickCount;
+        // Milliseconds from a 64-bit monotonic clock, which does not wrap as the 32-bit tick count does.
+        long now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
         Rate r;
         if (!rates.TryGetValue(sender, out r)) { r = new Rate { WindowStart = now }; rates[sender] = r; }
         // Fixed one-second window. The 201st packet from a sender within the window is over the
