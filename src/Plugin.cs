@@ -6,7 +6,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Unity.Netcode;
 
-[BepInPlugin("com.you.screwthisguy", "Screw this guy", "1.0.0")]
+[BepInPlugin(ModGuid, "Screw this guy", "1.0.0")]
 public class Plugin : BaseUnityPlugin
 {
     public const string ModGuid = "com.you.screwthisguy";
