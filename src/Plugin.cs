@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
@@ -71,8 +72,7 @@ public class Plugin : BaseUnityPlugin
             catch (ReflectionTypeLoadException e)
             {
                 // Keep the types that did load and skip the ones that failed.
-                types = System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.Where(e.Types, (Type t) => t != null));
+                types = e.Types.Where(t => t != null).ToArray();
             }
             catch { continue; }
             scannedAssemblies.Add(asm);
@@ -99,7 +99,7 @@ public class Plugin : BaseUnityPlugin
                     {
                         // Only a prefix is added; when it returns false Harmony skips the original
                         // handler, which drops the packet.
-                        harmony.Patch((MethodBase)m, prefix: prefix);
+                        harmony.Patch(m, prefix: prefix);
                         patched++;
                         L.LogInfo("Patched " + t.FullName + "." + m.Name);
                     }
