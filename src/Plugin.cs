@@ -23,7 +23,7 @@ public class Plugin : BaseUnityPlugin
 
     private const ushort Magic = 0x8BC7;
 
-    internal static ManualLogSource L;
+    internal static ManualLogSource Log;
     private static Harmony harmony;
     private static int patched;
     private static readonly HashSet<Assembly> scannedAssemblies = new HashSet<Assembly>();
@@ -34,7 +34,7 @@ public class Plugin : BaseUnityPlugin
     {
         // Keeps the plugin's object out of the scene hierarchy and out of saved scenes.
         gameObject.hideFlags = UnityEngine.HideFlags.HideAndDontSave;
-        L = Logger;
+        Log = Logger;
         harmony = new Harmony(ModGuid);
         TryPatch();
     }
@@ -53,7 +53,7 @@ public class Plugin : BaseUnityPlugin
     void OnDestroy()
     {
         try { if (harmony != null) harmony.UnpatchSelf(); }
-        catch (Exception e) { if (L != null) L.LogWarning("Unpatch failed: " + e.Message); }
+        catch (Exception e) { if (Log != null) Log.LogWarning("Unpatch failed: " + e.Message); }
     }
 
     private void TryPatch()
@@ -101,11 +101,11 @@ public class Plugin : BaseUnityPlugin
                         // handler, which drops the packet.
                         harmony.Patch(m, prefix: prefix);
                         patched++;
-                        L.LogInfo("Patched " + t.FullName + "." + m.Name);
+                        Log.LogInfo("Patched " + t.FullName + "." + m.Name);
                     }
                     catch (Exception e)
                     {
-                        L.LogWarning("Patch failed " + t.FullName + "." + m.Name + ": " + e.Message);
+                        Log.LogWarning("Patch failed " + t.FullName + "." + m.Name + ": " + e.Message);
                     }
                 }
             }
@@ -187,7 +187,7 @@ public class Plugin : BaseUnityPlugin
             if (!loggedPrefixError)
             {
                 loggedPrefixError = true;
-                L.LogWarning("Prefix error (further errors suppressed): " + e);
+                Log.LogWarning("Prefix error (further errors suppressed): " + e);
             }
             // Fail open: a bug in the filter must not drop valid traffic.
             return true;
@@ -369,7 +369,7 @@ public class Plugin : BaseUnityPlugin
         // Each sender and reason pair is logged once, and at most 500 pairs are kept, so memory
         // stays bounded.
         if (logged.Count < 500 && logged.Add(sender + "|" + why))
-            L.LogWarning("Dropped packet from " + sender + ": " + why);
+            Log.LogWarning("Dropped packet from " + sender + ": " + why);
     }
 
     // Reads the fixed-width big-endian values of the packet format.
