@@ -195,12 +195,12 @@ public class Plugin : BaseUnityPlugin
     }
     private static bool loggedPrefixError;
 
-    private static string Inspect(MethodBase m, FastBufferReader r, ulong sender, bool isHost)
+    private static string Inspect(MethodBase m, FastBufferReader r, ulong sender, bool isServer)
     {
         bool named = m.Name == "NamedMessageHandler";
 
         // Flooding could otherwise fill every inbox on the server from one sender.
-        if (named && isHost && CountPacket(sender) > MaxPacketsPerSecond)
+        if (named && isServer && CountPacket(sender) > MaxPacketsPerSecond)
             return "packet flood (over " + MaxPacketsPerSecond + "/s)";
 
         int position = r.Position;
